@@ -79,12 +79,10 @@ namespace ESS.Mongo.Repositories
 
             // skip is a row offset: page 3 at pageSize 10 needs skip 20. Articles with no
             // CreatedDate sort last.
-            var recordsFiltered = _collection.Find(expression)
+            return _collection.Find(expression)
                 .SortByDescending(a => a.CreatedDate)
                 .Skip(skip)
                 .Limit(pageSize).ToList();
-
-            return recordsFiltered;
         }
 
         /// <summary>
@@ -101,8 +99,7 @@ namespace ESS.Mongo.Repositories
         public async Task<List<Artikel>> GetAll()
         {
 
-            List<Artikel> list = await this._collection.Find(_ => true).ToListAsync();
-            return list;
+            return await _collection.Find(_ => true).ToListAsync();
         }
     }
 }

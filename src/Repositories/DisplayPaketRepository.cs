@@ -81,12 +81,10 @@ namespace ESS.Mongo.Repositories
 
             // skip is a row offset, not a page number: page 3 at pageSize 10 needs skip 20.
             // Packages with no CreatedDate sort last.
-            var recordsFiltered = _collection.Find(expression)
+            return _collection.Find(expression)
                 .SortByDescending(a => a.CreatedDate)
                 .Skip(skip)
                 .Limit(pageSize).ToList();
-
-            return recordsFiltered;
         }
 
         /// <summary>
@@ -104,8 +102,7 @@ namespace ESS.Mongo.Repositories
         public async Task<List<DisplayPaket>> GetAll()
         {
 
-            List<DisplayPaket> list = await this._collection.Find(_ => true).ToListAsync();
-            return list;
+            return await _collection.Find(_ => true).ToListAsync();
         }
     }
 }
