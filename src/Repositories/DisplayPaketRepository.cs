@@ -94,9 +94,9 @@ namespace ESS.Mongo.Repositories
         public async Task<bool> Delete(string id)
         {
             var filter = Builders<DisplayPaket>.Filter.Eq(p => p.Id, id);
-            var q = await _collection.DeleteOneAsync(filter);
+            var result = await _collection.DeleteOneAsync(filter);
 
-            return q.DeletedCount > 0 ? true : false;
+            return result.DeletedCount > 0;
         }
 
         public async Task<List<DisplayPaket>> GetAll()
