@@ -1,9 +1,6 @@
-using MongoDB.Bson;
-using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Conventions;
 using MongoDB.Driver;
 using ESS.Mongo.Entities;
-using ESS.Mongo.Repositories;
 using System.Configuration;
 
 namespace ESS.Mongo

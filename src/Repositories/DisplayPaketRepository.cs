@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using ESS.Mongo;
 using ESS.Mongo.Entities;
 using MongoDB.Driver;
 
